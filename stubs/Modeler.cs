@@ -164,17 +164,8 @@ namespace SpaceClaim.Modeler {
                 sweep += curve.EndPoint - curve.StartPoint;
             }
             ModelerFace face = ((PolyhedralBody)profile).Faces.Cast<ModelerFace>().Single();
-            Point3D[] loop = face.Loop.Select(v => face.Body.Points[v]).ToArray();
-            if (Vector.Dot(face.Plane.DirZ, sweep) < 0) {
-                Array.Reverse(loop);
-            }
-            int n = loop.Length;
-            var loops = new List<int[]> { Enumerable.Range(0, n).Reverse().ToArray(), Enumerable.Range(n, n).ToArray() };
-            for (int i = 0; i < n; i++) {
-                loops.Add(new[] { i, (i + 1) % n, (i + 1) % n + n, i + n });
-            }
-            var body = new PolyhedralBody(loop.Concat(loop.Select(p => p + sweep)).ToArray(), loops);
-            body.HalfSpace = new Plane(loop[0], face.Plane.DirX, Vector.Dot(face.Plane.DirZ, sweep) < 0 ? -face.Plane.DirY : face.Plane.DirY);
+            PolyhedralBody body = PolyhedralBody.Prism(face.LoopPoints, sweep);
+            body.HalfSpace = new Plane(face.LoopPoints[0], face.Plane.DirX, Vector.Dot(face.Plane.DirZ, sweep) < 0 ? -face.Plane.DirY : face.Plane.DirY);
             return body;
         }
 
@@ -282,6 +273,23 @@ namespace SpaceClaim.Modeler {
                 edge.StartVertex = vertices[edge.Start];
                 edge.EndVertex = vertices[edge.End];
             }
+        }
+
+        /// <summary>
+        /// The closed body that a planar profile sweeps along a vector, the profile wound either
+        /// way.
+        /// </summary>
+        public static PolyhedralBody Prism(IList<Point3D> profile, Vector sweep) {
+            Point3D[] loop = profile.ToArray();
+            if (Vector.Dot(ModelerFace.Normal(loop), sweep) < 0) {
+                Array.Reverse(loop);
+            }
+            int n = loop.Length;
+            var loops = new List<int[]> { Enumerable.Range(0, n).Reverse().ToArray(), Enumerable.Range(n, n).ToArray() };
+            for (int i = 0; i < n; i++) {
+                loops.Add(new[] { i, (i + 1) % n, (i + 1) % n + n, i + n });
+            }
+            return new PolyhedralBody(loop.Concat(loop.Select(p => p + sweep)).ToArray(), loops);
         }
 
         internal PolyhedralBody Copy() {
@@ -427,13 +435,21 @@ namespace SpaceClaim.Modeler {
             this.Body = body;
             this.Loop = loop;
             Point3D[] points = this.LoopPoints;
+            Direction dirZ = Normal(points);
+            Direction dirX = (points[1] - points[0]).Direction.RemoveComponent(dirZ);
+            this.Plane = new Plane(points[0], dirX, Direction.Cross(dirZ, dirX));
+        }
+
+        /// <summary>
+        /// The normal of a loop, by Newell's sum: it points to the side the loop turns
+        /// counter-clockwise around.
+        /// </summary>
+        public static Direction Normal(Point3D[] points) {
             var normal = new Vector();
             for (int i = 0; i < points.Length; i++) {
                 normal += Vector.Cross(points[i] - Point3D.Origin, points[(i + 1) % points.Length] - Point3D.Origin);
             }
-            Direction dirZ = normal.Direction;
-            Direction dirX = (points[1] - points[0]).Direction.RemoveComponent(dirZ);
-            this.Plane = new Plane(points[0], dirX, Direction.Cross(dirZ, dirX));
+            return normal.Direction;
         }
 
         public PolyhedralBody Body { get; }
