@@ -18,8 +18,14 @@ namespace SpaceClaim {
         public ObjectId UpdateState { get; private set; } = ObjectId.Create();
         public IDefinition Parent { get; }
 
-        internal void Renew() {
-            this.UpdateState = ObjectId.Create();
+        /// <summary>
+        /// Gives a new update state when the definition changed, and returns whether it did.
+        /// </summary>
+        internal bool Renew(bool changed) {
+            if (changed) {
+                this.UpdateState = ObjectId.Create();
+            }
+            return changed;
         }
     }
 
@@ -88,6 +94,28 @@ namespace SpaceClaim {
             return this.definition != null && child != null && child.Parent == this.definition ? child : null;
         }
 
+        /// <summary>
+        /// Gives the body a new modeler body. Faces and edges that are still there, on the same
+        /// point indices, keep their ids, and those whose points moved get a new update state;
+        /// the others are removed or added.
+        /// </summary>
+        public void Replace(ISolidBody body) {
+            this.definition.Replace((PolyhedralBody)body);
+            this.document.Renew();
+        }
+
+        /// <summary>
+        /// Deletes the body: its definition becomes null.
+        /// </summary>
+        public void Delete() {
+            foreach (IDefinition child in this.definition.GetChildren<IDefinition>()) {
+                this.document.Remove((Definition)child);
+            }
+            this.document.Remove(this.definition);
+            this.definition = null;
+            this.document.Renew();
+        }
+
         public Box GetBoundingBox(Matrix trans) {
             return this.definition == null ? Box.Empty : this.definition.Body.GetBoundingBox(trans);
         }
@@ -98,6 +126,7 @@ namespace SpaceClaim {
             private readonly Dictionary<IFace, ObjectId> faceIds = new Dictionary<IFace, ObjectId>();
             private readonly Dictionary<IEdge, ObjectId> edgeIds = new Dictionary<IEdge, ObjectId>();
             private readonly Document document;
+            private long lastChange;
 
             public BodyDef(Document document, PolyhedralBody body) : base(null) {
                 this.document = document;
@@ -118,9 +147,56 @@ namespace SpaceClaim {
             public PolyhedralBody Body { get; private set; }
             ISolidBody IRawFormTemplate.Body => this.Body;
 
+            /// <summary>
+            /// This stand-in makes no moves: the change is the identity when no face or edge was
+            /// changed, added or removed since that state, and unknown otherwise.
+            /// </summary>
             public bool TryGetTransformChange(ChangeState since, out Matrix change) {
-                change = null;
-                return false;
+                change = since.Serial >= this.lastChange ? Matrix.Identity : null;
+                return change != null;
+            }
+
+            public void Replace(PolyhedralBody body) {
+                var oldFaces = this.faces.Values.ToDictionary(face => FaceKey((ModelerFace)face.Face));
+                var oldEdges = this.edges.Values.ToDictionary(edge => EdgeKey((ModelerEdge)edge.Edge));
+                this.faces.Clear();
+                this.faceIds.Clear();
+                this.edges.Clear();
+                this.edgeIds.Clear();
+                bool changed = false;
+                foreach (ModelerFace face in body.Faces) {
+                    changed |= !oldFaces.Remove(FaceKey(face), out FaceDef old) || old.Renew(!SameLoop((ModelerFace)old.Face, face));
+                    this.AddFace(old ?? new FaceDef(this), face);
+                }
+                foreach (ModelerEdge edge in body.Edges) {
+                    changed |= !oldEdges.Remove(EdgeKey(edge), out EdgeDef old) ||
+                        old.Renew(old.Edge.StartPoint != edge.StartPoint || old.Edge.EndPoint != edge.EndPoint);
+                    this.AddEdge(old ?? new EdgeDef(this), edge);
+                }
+                foreach (Definition removed in oldFaces.Values.Cast<Definition>().Concat(oldEdges.Values)) {
+                    this.document.Remove(removed);
+                    changed = true;
+                }
+                this.Body = body;
+                this.ChangeState = new ChangeState(this.ChangeState.Serial + 1);
+                if (changed) {
+                    this.lastChange = this.ChangeState.Serial;
+                    this.Renew(true);
+                }
+            }
+
+            private static string FaceKey(ModelerFace face) => string.Join(",", face.Loop.OrderBy(v => v));
+
+            private static (int, int) EdgeKey(ModelerEdge edge) => (edge.Start, edge.End);
+
+            /// <summary>
+            /// True for the same points in the same turn, from any start.
+            /// </summary>
+            private static bool SameLoop(ModelerFace a, ModelerFace b) {
+                int shift = Array.IndexOf(b.Loop, a.Loop[0]);
+                int n = a.Loop.Length;
+                return b.Loop.Length == n && Enumerable.Range(0, n).All(i =>
+                    a.Loop[i] == b.Loop[(i + shift) % n] && a.LoopPoints[i] == b.LoopPoints[(i + shift) % n]);
             }
 
             public IList<T> GetChildren<T>() where T : class, IDefinition {
@@ -136,14 +212,18 @@ namespace SpaceClaim {
                 definition.Face = face;
                 this.faces[definition.Id] = definition;
                 this.faceIds[face] = definition.Id;
-                this.document.Add(definition);
+                if (this.document.Resolve(definition.Id) == null) {
+                    this.document.Add(definition);
+                }
             }
 
             private void AddEdge(EdgeDef definition, IEdge edge) {
                 definition.Edge = edge;
                 this.edges[definition.Id] = definition;
                 this.edgeIds[edge] = definition.Id;
-                this.document.Add(definition);
+                if (this.document.Resolve(definition.Id) == null) {
+                    this.document.Add(definition);
+                }
             }
 
             public override string ToString() {
