@@ -41,5 +41,13 @@ internal static class Program
                 c.IsGeometry<IPointCurve>() ? "point " + c.StartPoint : "curve " + c.StartPoint + " - " + c.EndPoint));
             Console.WriteLine($"  edge {edgeCut.Key}: {curves}");
         }
+
+        // Cross-hatch the section at 45 degrees, with a spacing chosen from its size.
+        var hatching = new CrossHatching(section, CrossHatchingType.Drafting, 0, false, 0) { Angle = Math.PI / 4 };
+        Console.WriteLine($"Hatching: {hatching.SolidHatchLines.Count} solid lines, spacing {hatching.Spacing:0.####}; the first few:");
+        foreach (HatchLine line in hatching.SolidHatchLines.Take(4))
+        {
+            Console.WriteLine($"  {line.Start} - {line.End}");
+        }
     }
 }
