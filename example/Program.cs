@@ -49,5 +49,11 @@ internal static class Program
         {
             Console.WriteLine($"  {line.Start} - {line.End}");
         }
+
+        // Clip the body at the plane: the side x + y > 3, where the plane's normal points, goes.
+        bool clipped = section.TryComputeCutBody(out ISolidBody cutBody);
+        Box cutBox = cutBody.GetBoundingBox(Matrix.Identity);
+        Console.WriteLine($"Cut body: computed {clipped}, {((PolyhedralBody)cutBody).Faces.Count} faces, " +
+            $"closed {cutBody.IsClosedBody}, from {cutBox.Min} to {cutBox.Max}");
     }
 }

@@ -991,8 +991,8 @@ namespace SpaceClaim.Section
                 // will definitely reach past everything in the box.
                 double pad = 2 * box.Diameter + 1 + Math.Abs(Vector.Dot(sectionPlane.Origin - box.Center, sectionPlane.DirZ));
 
-                // The clip extrudes from the plane origin along −DirZ by the pad length.
-                ITrimmedCurve extrude = new LineSegment(sectionPlane.Origin, sectionPlane.Origin - pad * sectionPlane.DirZ.UnitVector);
+                // The clip extrudes from the plane origin along +DirZ, the removed side, by the pad length.
+                ITrimmedCurve extrude = new LineSegment(sectionPlane.Origin, sectionPlane.Origin + pad * sectionPlane.DirZ.UnitVector);
 
                 ISolidBody slab = modeler.ExtrudeSketch(ListHelper.Create(extrude), plane, null, true, 1e-08, true);
 

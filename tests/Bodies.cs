@@ -11,17 +11,15 @@ namespace SpaceClaim.Section.Tests
     {
         public static Direction Dir(double x, double y, double z) => new Vector(x, y, z).Direction;
 
-        public static Plane Plane(Point3D origin, Direction dirX, Direction dirY) => new Plane(origin, dirX, dirY);
-
         /// <summary>
         /// The horizontal plane at height z, normal up.
         /// </summary>
-        public static Plane Horizontal(double z) => Plane(new Point3D(0, 0, z), Dir(1, 0, 0), Dir(0, 1, 0));
+        public static Plane Horizontal(double z) => new Plane(new Point3D(0, 0, z), Dir(1, 0, 0), Dir(0, 1, 0));
 
         /// <summary>
         /// The vertical plane x + y = 3, normal away from the L's corner.
         /// </summary>
-        public static Plane Diagonal() => Plane(new Point3D(1.5, 1.5, 0), Dir(-1, 1, 0), Dir(0, 0, 1));
+        public static Plane Diagonal() => new Plane(new Point3D(1.5, 1.5, 0), Dir(-1, 1, 0), Dir(0, 0, 1));
 
         public static PolyhedralBody Block(double x, double y, double z) =>
             PolyhedralBody.Prism(new[] { new Point3D(0, 0, 0), new Point3D(x, 0, 0), new Point3D(x, y, 0), new Point3D(0, y, 0) }, new Vector(0, 0, z));

@@ -129,7 +129,7 @@ namespace SpaceClaim.Section.Tests
         {
             NominalBody body = InDocument(Block(2, 1, 1));
             Plane plane = Horizontal(0.5);
-            var shifted = Plane(new Point3D(1, 1, 0.5), Dir(1, 0, 0), Dir(0, 1, 0));
+            var shifted = new Plane(new Point3D(1, 1, 0.5), Dir(1, 0, 0), Dir(0, 1, 0));
 
             using (SectionManager.SuspendCompaction())
             using (SectionManager.SuspendCompaction())
