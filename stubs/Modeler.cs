@@ -1,5 +1,5 @@
-// Stands in for the host CAD program: its solid-modelling kernel, as a plain kernel for bodies
-// with planar faces (polyhedra and sheets), each face bounded by one loop.
+// Stands in for the host CAD program: its solid-modelling kernel, a plain one for planar faces.
+// It handles polyhedra and sheets whose faces are each bounded by one loop.
 namespace SpaceClaim.Modeler.ModelerEvents {
     public interface ITracker {
     }
