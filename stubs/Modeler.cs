@@ -434,7 +434,7 @@ namespace SpaceClaim.Modeler {
         public ModelerFace(PolyhedralBody body, int[] loop) {
             this.Body = body;
             this.Loop = loop;
-            Point3D[] points = this.LoopPoints;
+            Point3D[] points = this.LoopPoints = loop.Select(v => body.Points[v]).ToArray();
             Direction dirZ = Normal(points);
             Direction dirX = (points[1] - points[0]).Direction.RemoveComponent(dirZ);
             this.Plane = new Plane(points[0], dirX, Direction.Cross(dirZ, dirX));
@@ -455,7 +455,7 @@ namespace SpaceClaim.Modeler {
         public PolyhedralBody Body { get; }
         public int[] Loop { get; }
         public Plane Plane { get; }
-        public Point3D[] LoopPoints => this.Loop.Select(v => this.Body.Points[v]).ToArray();
+        public Point3D[] LoopPoints { get; }
         public object Surface => this.Plane;
         public SurfaceType SurfaceType => SurfaceType.Plane;
         public ICollection<IEdge> Edges { get; } = new List<IEdge>();
