@@ -247,7 +247,7 @@ namespace SpaceClaim.Geometry {
             }
             double low = double.MaxValue, high = double.MinValue;
             foreach (Point3D corner in this.Corners) {
-                double distance = Vector.Dot(corner - plane.Origin, plane.DirZ);
+                double distance = Plane.SignedDistance(plane, corner);
                 low = Math.Min(low, distance);
                 high = Math.Max(high, distance);
             }
@@ -311,10 +311,13 @@ namespace SpaceClaim.Geometry {
         public Direction DirY { get; }
         public Direction DirZ { get; }
 
-        internal double SignedDistance(Point3D point) => Vector.Dot(point - this.Origin, this.DirZ);
+        /// <summary>
+        /// The signed distance of a point from the plane, along its normal.
+        /// </summary>
+        internal static double SignedDistance(IPlane plane, Point3D point) => Vector.Dot(point - plane.Origin, plane.DirZ);
 
         public bool ContainsCurve(ITrimmedCurve curve) {
-            return Array.TrueForAll(curve.GetPolyline(PolylineAccuracy.Fine), p => this.SignedDistance(p).LengthIsZero());
+            return Array.TrueForAll(curve.GetPolyline(PolylineAccuracy.Fine), p => SignedDistance(this, p).LengthIsZero());
         }
 
         /// <summary>
@@ -322,7 +325,7 @@ namespace SpaceClaim.Geometry {
         /// </summary>
         public static bool Coincident(IPlane a, IPlane b) {
             return a != null && b != null && a.DirZ.IsParallelTo(b.DirZ) &&
-                   Vector.Dot(b.Origin - a.Origin, a.DirZ).LengthIsZero();
+                   SignedDistance(a, b.Origin).LengthIsZero();
         }
 
         /// <summary>

@@ -148,7 +148,7 @@ namespace SpaceClaim.Modeler {
             if (box.IsEmpty) {
                 return null;
             }
-            Point3D center = box.Center - Vector.Dot(box.Center - plane.Origin, plane.DirZ) * plane.DirZ;
+            Point3D center = box.Center - Plane.SignedDistance(plane, box.Center) * plane.DirZ;
             double r = box.Diameter + 1;
             Vector x = r * plane.DirX, y = r * plane.DirY;
             return new PolyhedralBody(new[] { center - x - y, center + x - y, center + x + y, center - x + y }, new[] { new[] { 0, 1, 2, 3 } });
@@ -309,7 +309,7 @@ namespace SpaceClaim.Modeler {
         /// taken as zero.
         /// </summary>
         internal static double Distance(IPlane plane, Point3D point) {
-            double distance = Vector.Dot(point - plane.Origin, plane.DirZ);
+            double distance = Plane.SignedDistance(plane, point);
             return distance.LengthIsZero() ? 0 : distance;
         }
 
