@@ -507,7 +507,7 @@ namespace SpaceClaim.Geometry {
         }
     }
 
-    public sealed class LineSegment : TrimmedCurve {
+    public class LineSegment : TrimmedCurve {
         public LineSegment(Point3D start, Point3D end)
             : base(new Line(start, (end - start).Direction), new Interval(0, (end - start).Magnitude)) {
         }

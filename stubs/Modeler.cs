@@ -576,10 +576,8 @@ namespace SpaceClaim.Modeler {
         }
     }
 
-    internal sealed class ModelerEdge : TrimmedCurve, IEdge {
-        public ModelerEdge(PolyhedralBody body, int start, int end)
-            : base(new Line(body.Points[start], (body.Points[end] - body.Points[start]).Direction),
-                   new Interval(0, (body.Points[end] - body.Points[start]).Magnitude)) {
+    internal sealed class ModelerEdge : LineSegment, IEdge {
+        public ModelerEdge(PolyhedralBody body, int start, int end) : base(body.Points[start], body.Points[end]) {
             this.Start = start;
             this.End = end;
         }
