@@ -25,9 +25,9 @@ namespace SpaceClaim.Section
         readonly List<ObjectId<TChild>> childQueue = new List<ObjectId<TChild>>();
 
         /// <summary>
-        /// Reports removed and changed children to updateAction before the queue is rebuilt, so the
-        /// callback sees the ids while they are still being reconciled. The callback is skipped
-        /// when nothing was removed or changed.
+        /// Reports removed and changed children to updateAction after the queue is rebuilt, so the
+        /// callback also sees the queued ids whose child vanished. The callback is skipped when
+        /// nothing was removed or changed.
         /// </summary>
         public void Update(INominalBodyDef bodyDef, Action<ICollection<ObjectId<TChild>>> updateAction)
         {
@@ -35,15 +35,15 @@ namespace SpaceClaim.Section
             Set<ObjectId<TChild>> changedChildren = new Set<ObjectId<TChild>>();
             UpdateChildStates(bodyDef, childStates, removedChildren, changedChildren);
 
+            // This must run after UpdateChildStates: it needs the pruned states to find added
+            // children, and it requeues the changed ids that were taken out of the states.
+            UpdateChildQueue(bodyDef, childQueue, childStates, removedChildren, changedChildren);
+
             if (updateAction != null)
             {
                 if (removedChildren.Count != 0 || changedChildren.Count != 0)
                     updateAction(CompoundCollection<ObjectId<TChild>>.Create(removedChildren, changedChildren));
             }
-
-            // This must run after UpdateChildStates: it needs the pruned states to find added
-            // children, and it requeues the changed ids that were taken out of the states.
-            UpdateChildQueue(bodyDef, childQueue, childStates, removedChildren, changedChildren);
         }
 
         public int TotalCount { get { return childStates.Count + childQueue.Count; } }
@@ -129,7 +129,7 @@ namespace SpaceClaim.Section
 
         /// <summary>
         /// Queued ids whose child vanished are also reported as removed. This set is shared with
-        /// the caller, but the callback has already run by this point.
+        /// the caller, whose callback runs after this.
         /// </summary>
         private static void UpdateChildQueue(
             INominalBodyDef bodyDef,

@@ -260,12 +260,13 @@ namespace SpaceClaim.Section
             lastGapSize = 0;
             hatchingDirection = Direction.Zero;
 
+            // A probe (skipIgnoreCheck) records no lines, so it leaves the cached lists alone.
             bool solidHatching = TypeRequiresSolidHatching && (skipIgnoreCheck || !IgnoreSolidHatchLines);
-            if (solidHatching)
+            if (solidHatching && !skipIgnoreCheck)
                 solidHatchLines = new List<HatchLine>();
 
             bool surfaceHatching = TypeRequiresSurfaceHatching;
-            if (surfaceHatching)
+            if (surfaceHatching && !skipIgnoreCheck)
                 surfaceHatchLines = new List<HatchLine>();
 
             ICollection<SectionCut> cuts = section.Cuts;
@@ -366,14 +367,16 @@ namespace SpaceClaim.Section
             int outerLoopCounter = 0;
 
             // if we are doing appropriate spacing loop allow minimum a few tries 
-            double gapSize = newPhase;
+            double gapSize = top;
             // When spacing was chosen here, a pass that hits fewer than 10 lines is rerun at half
             // the spacing. The outer loop counter limits this to two passes, and the spacing
             // bounds can also stop it. Segments from every pass are kept.
             do
             {
-                // store off the spacing we are about to use for this do loop
-                spacing = spacing2;
+                // store off the spacing we are about to use for this do loop; only a spacing
+                // chosen here is written back, so the caller's spacing is kept
+                if (appropriateSpacing)
+                    spacing = spacing2;
                 double y = bottom;
                 while (y < top)
                 {
@@ -437,7 +440,7 @@ namespace SpaceClaim.Section
                     // the end of the plane geometry we got
                     lastGapSize = y;
 
-                    y += spacing;
+                    y += spacing2;
                 }
 
                 ++outerLoopCounter;

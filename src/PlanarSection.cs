@@ -354,8 +354,8 @@ namespace SpaceClaim.Section
             }
             else
             {
-                lhsFinDirection = -finTangent;
-                rhsFinDirection = finTangent;
+                lhsFinDirection = finTangent;
+                rhsFinDirection = -finTangent;
             }
 
             // The cross product of face normal and fin direction gives the side on which the face

@@ -95,6 +95,11 @@ namespace SpaceClaim.Section.Tests
             Assert.True(hatching.IsEmpty);
             hatching.IgnoreSolidHatchLines = false;
             Assert.False(hatching.IsEmpty);
+
+            // A probe of lines that are already there leaves them as they were.
+            int count = hatching.SolidHatchLines.Count;
+            Assert.True(hatching.CalculateHatchLines(true));
+            Assert.Equal(count, hatching.SolidHatchLines.Count);
         }
 
         [Fact]
@@ -108,6 +113,17 @@ namespace SpaceClaim.Section.Tests
                 Assert.NotEmpty(hatching.SolidHatchLines);
                 Assert.InRange(hatching.Spacing, hatching.MinimumHatchSpacing, hatching.MaximumHatchSpacing);
             }
+        }
+
+        [Fact]
+        public void TheLastGapIsFromTheLastLineToTheTopOfTheSection()
+        {
+            PlanarSection section = SectionManager.DemandPlanarSection(InDocument(Block(2, 1, 1)), Horizontal(0.5));
+            CrossHatching hatching = Hatch(section, CrossHatchingType.Drafting, 0, 0.3);
+
+            // The lines are at y = 0, 0.3, 0.6 and 0.9, and the section's top is at y = 1.
+            Assert.True(hatching.CalculateHatchLines(section.SectionPlane.Origin, false, false, out double gap, out _));
+            Assert.Equal(0.1, gap, 9);
         }
 
         [Fact]

@@ -116,6 +116,24 @@ namespace SpaceClaim.Section.Tests
         }
 
         [Fact]
+        public void AnEdgeInThePlaneBetweenTwoEquallySlopedFacesIsFiledWithTheFaceBelow()
+        {
+            // A prism along x on a diamond: the plane z = 0 holds its two side edges y = 1 and y = -1.
+            NominalBody body = InDocument(PolyhedralBody.Prism(new[] {
+                new Point3D(0, 0, -1), new Point3D(0, 1, 0), new Point3D(0, 0, 1), new Point3D(0, -1, 0) }, new Vector(4, 0, 0)));
+            PlanarSection section = SectionManager.DemandPlanarSection(body, Horizontal(0));
+
+            List<SectionCut> edgeCuts = section.Cuts.Where(cut => !cut.EdgeId.IsEmpty).ToList();
+
+            Assert.Equal(2, edgeCuts.Count);
+            foreach (SectionCut cut in edgeCuts)
+            {
+                IPlane face = body.Definition.RawFormTemplate.GetModelerFace(cut.FaceId.Id).GetSurface<IPlane>();
+                Assert.True(face.DirZ.Z < 0);
+            }
+        }
+
+        [Fact]
         public void APlaneThatMissesTheBodyIsEmpty()
         {
             PlanarSection section = SectionManager.DemandPlanarSection(InDocument(Block(2, 1, 1)), Horizontal(3));

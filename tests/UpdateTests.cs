@@ -57,6 +57,22 @@ namespace SpaceClaim.Section.Tests
         }
 
         [Fact]
+        public void AnEdgeThatGoesWhileStillQueuedLosesItsEdgeCut()
+        {
+            NominalBody body = InDocument(Block(4, 2, 1));
+            PlanarSection section = SectionManager.DemandPlanarSection(body, Horizontal(1));
+            var top = new ObjectId<INominalEdgeDef>(EdgeId(body, new Point3D(4, 0, 1), new Point3D(4, 2, 1)));
+            // Sectioning the face x = 4 alone records its top edge's cut, while that edge stays queued.
+            section.GetCuts(new ObjectId<INominalFaceDef>(FaceId(body, Dir(1, 0, 0))));
+
+            // The block becomes a wedge: the face x = 4 and its top edge go.
+            body.Replace(PolyhedralBody.Prism(new[] { new Point3D(0, 0, 0), new Point3D(4, 0, 0), new Point3D(0, 2, 0) }, new Vector(0, 0, 1)));
+
+            Assert.Null(section.GetEdgeCuts(top));
+            Assert.DoesNotContain(section.WalkEdgeCuts(), pair => pair.Key == top);
+        }
+
+        [Fact]
         public void AnEditThatChangesNothingKeepsEveryCut()
         {
             NominalBody body = InDocument(Block(4, 2, 1));
