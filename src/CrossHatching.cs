@@ -243,9 +243,7 @@ namespace SpaceClaim.Section
 
         public bool CalculateHatchLines(bool skipIgnoreCheck)
         {
-            double dummy1;
-            Direction dummy2;
-            return CalculateHatchLines(section.SectionPlane.Origin, false, skipIgnoreCheck, out dummy1, out dummy2);
+            return CalculateHatchLines(section.SectionPlane.Origin, false, skipIgnoreCheck, out _, out _);
         }
 
         /// <summary>
@@ -346,17 +344,15 @@ namespace SpaceClaim.Section
             if (newPhase < 0)
                 newPhase += spacing;
 
-            double spacing2 = spacing;
+            double passSpacing = spacing;
             // For example, a height of 100 with spacing 0.001 would need 100000 lines, so the
             // spacing is doubled to 0.016, which gives 6250 lines.
-            if ((top - bottom) / spacing2 > MaxHatchLines)
+            if ((top - bottom) / passSpacing > MaxHatchLines)
             {
-                double spac = spacing2;
                 do
                 {
-                    spac *= 2;
-                } while ((top - bottom) / spac > MaxHatchLines);
-                spacing2 = spac;
+                    passSpacing *= 2;
+                } while ((top - bottom) / passSpacing > MaxHatchLines);
             }
 
             bottom -= newPhase;
@@ -376,7 +372,7 @@ namespace SpaceClaim.Section
                 // store off the spacing we are about to use for this do loop; only a spacing
                 // chosen here is written back, so the caller's spacing is kept
                 if (appropriateSpacing)
-                    spacing = spacing2;
+                    spacing = passSpacing;
                 double y = bottom;
                 while (y < top)
                 {
@@ -440,14 +436,14 @@ namespace SpaceClaim.Section
                     // the end of the plane geometry we got
                     lastGapSize = y;
 
-                    y += spacing2;
+                    y += passSpacing;
                 }
 
                 ++outerLoopCounter;
-                spacing2 = spacing2 / 2;
+                passSpacing = passSpacing / 2;
 
 
-            } while (appropriateSpacing && solidHatchCounter < 10 && outerLoopCounter < 2 && spacing2 > MinimumHatchSpacing && Spacing < 100 * MaximumHatchSpacing);
+            } while (appropriateSpacing && solidHatchCounter < 10 && outerLoopCounter < 2 && passSpacing > MinimumHatchSpacing && Spacing < 100 * MaximumHatchSpacing);
 
             if (hatchingCalculated != null)
                 hatchingCalculated(this, EventArgs.Empty);
