@@ -1024,7 +1024,7 @@ namespace SpaceClaim.Section
                 options.AllowDisjoint = NominalBody.GetAllowDisjoint(operation);
 
                 // The boolean is applied to body, which is the target.
-                return body.Boolean((ISolidBody)slabOfDeath, operation, options, tracker, null);
+                return body.Boolean(slabOfDeath, operation, options, tracker, null);
             }
         }
 
@@ -1353,9 +1353,7 @@ namespace SpaceClaim.Section
             {
                 get
                 {
-                    var id = CurrentEdgeId;
-
-                    return template.GetModelerEdge(id.Id);
+                    return template.GetModelerEdge(CurrentEdgeId.Id);
                 }
             }
 

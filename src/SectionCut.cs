@@ -106,7 +106,7 @@ namespace SpaceClaim.Section {
                     IEdge edge = parent.GetModelerEdge(this.edgeId);
                     // Unlike the surface test, this samples the modeler edge's own midpoint, not
                     // the cut curve's.
-                    ICurveEvaluation eval = ((ITrimmedCurve)edge).EvalProportion(0.5);
+                    ICurveEvaluation eval = edge.EvalProportion(0.5);
                     Point3D pt = eval.Point;
                     Direction dir = edge.IsReversed ? -eval.Tangent : eval.Tangent;
 
