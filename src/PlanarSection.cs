@@ -994,7 +994,7 @@ namespace SpaceClaim.Section
                 // The clip extrudes from the plane origin along +DirZ, the removed side, by the pad length.
                 ITrimmedCurve extrude = new LineSegment(sectionPlane.Origin, sectionPlane.Origin + pad * sectionPlane.DirZ.UnitVector);
 
-                ISolidBody slab = modeler.ExtrudeSketch(ListHelper.Create(extrude), plane, null, true, 1e-08, true);
+                ISolidBody slab = modeler.ExtrudeSketch(ListHelper.Create(extrude), plane, null, true, Accuracy.LengthAccuracy, true);
 
                 // A null or deleted slab is reported as null, and callers then fail the cut.
                 if (slab == null || slab.IsDeleted)
